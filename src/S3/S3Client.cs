@@ -34,8 +34,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Строит presigned-ссылку на скачивание файла без обращения к хранилищу.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="expiration">Срок действия ссылки.</param>
     public string BuildFileUrl(string fileName, TimeSpan expiration)
     {
         var now = DateTime.UtcNow;
@@ -53,7 +51,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Собирает постоянный адрес файла: от <see cref="S3Settings.PublicBaseUrl"/> или адрес объекта.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
     public string GetPublicUrl(string fileName) =>
         settings.PublicBaseUrl is { } baseUrl
             ? $"{baseUrl.TrimEnd('/')}/{Escape(fileName)}"
@@ -62,9 +59,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Проверяет наличие файла и строит presigned-ссылку на него.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="expiration">Срок действия ссылки.</param>
-    /// <param name="ct">Токен отмены операции.</param>
     public async Task<string> GetFileUrl(string fileName, TimeSpan expiration, CancellationToken ct)
     {
         using var response = await Send(HttpMethod.Head, fileName, "", null, null, null, ct);
@@ -75,8 +69,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Читает файл целиком в память.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="ct">Токен отмены операции.</param>
     public async Task<S3File> GetFile(string fileName, CancellationToken ct)
     {
         using var response = await Send(HttpMethod.Get, fileName, "", null, null, null, ct);
@@ -91,8 +83,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Открывает содержимое файла потоком.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="ct">Токен отмены операции.</param>
     public async Task<Stream> GetFileStream(string fileName, CancellationToken ct)
     {
         var response = await Send(HttpMethod.Get, fileName, "", null, null, null, ct,
@@ -104,8 +94,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Проверяет наличие файла.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="ct">Токен отмены операции.</param>
     public async Task<bool> IsFileExists(string fileName, CancellationToken ct)
     {
         using var response = await Send(HttpMethod.Head, fileName, "", null, null, null, ct);
@@ -121,8 +109,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Удаляет файл.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="ct">Токен отмены операции.</param>
     public async Task DeleteFile(string fileName, CancellationToken ct)
     {
         using var response = await Send(HttpMethod.Delete, fileName, "", null, null, null, ct);
@@ -132,8 +118,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Перечисляет ключи файлов с префиксом по всем страницам ListObjectsV2.
     /// </summary>
-    /// <param name="prefix">Префикс ключей.</param>
-    /// <param name="ct">Токен отмены операции.</param>
     public async IAsyncEnumerable<string> List(string prefix, [EnumeratorCancellation] CancellationToken ct)
     {
         string? token = null;
@@ -160,11 +144,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Загружает файл одним запросом.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="contentType">MIME-тип файла.</param>
-    /// <param name="data">Содержимое файла.</param>
-    /// <param name="ct">Токен отмены операции.</param>
-    /// <returns><see langword="true" />, если хранилище приняло файл.</returns>
     public async Task<bool> UploadFile(string fileName, string contentType, byte[] data, CancellationToken ct)
     {
         using var response = await Send(HttpMethod.Put, fileName, "", data, contentType, null, ct);
@@ -174,11 +153,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Загружает файл из потока составной загрузкой.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="contentType">MIME-тип файла.</param>
-    /// <param name="data">Поток содержимого файла.</param>
-    /// <param name="ct">Токен отмены операции.</param>
-    /// <returns><see langword="true" />, если хранилище приняло файл.</returns>
     public async Task<bool> UploadFile(string fileName, string contentType, Stream data, CancellationToken ct)
     {
         var upload = await UploadFile(fileName, contentType, ct);
@@ -188,20 +162,12 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Начинает составную загрузку без данных.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="contentType">MIME-тип файла.</param>
-    /// <param name="ct">Токен отмены операции.</param>
     public Task<S3Upload> UploadFile(string fileName, string contentType, CancellationToken ct) =>
         UploadFile(fileName, contentType, options: null, ct);
 
     /// <summary>
     /// Начинает составную загрузку без данных с дополнительными параметрами объекта.
     /// </summary>
-    /// <param name="fileName">Ключ файла в бакете.</param>
-    /// <param name="contentType">MIME-тип файла.</param>
-    /// <param name="options">Дополнительные параметры объекта.</param>
-    /// <param name="ct">Токен отмены операции.</param>
-    /// <returns>Загрузка; неудачный старт сообщает <see cref="S3Upload.EnsureSuccess"/>.</returns>
     public async Task<S3Upload> UploadFile(
         string fileName,
         string contentType,
@@ -223,7 +189,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Собирает строку запроса, отсортированную по именам, как того требует подпись.
     /// </summary>
-    /// <param name="parameters">Параметры запроса.</param>
     internal static string Query(params (string Name, string Value)[] parameters) =>
         string.Join('&', parameters
             .OrderBy(p => p.Name, StringComparer.Ordinal)
@@ -232,14 +197,6 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     /// <summary>
     /// Отправляет подписанный запрос к объекту или, без ключа, к бакету.
     /// </summary>
-    /// <param name="method">HTTP-метод.</param>
-    /// <param name="fileName">Ключ файла или <see langword="null"/> для бакета.</param>
-    /// <param name="query">Строка запроса из <see cref="Query"/>.</param>
-    /// <param name="body">Тело запроса или <see langword="null"/>.</param>
-    /// <param name="contentType">MIME-тип тела или <see langword="null"/>.</param>
-    /// <param name="cacheControl">Заголовок Cache-Control или <see langword="null"/>.</param>
-    /// <param name="ct">Токен отмены операции.</param>
-    /// <param name="completion">Момент завершения чтения ответа.</param>
     internal async Task<HttpResponseMessage> Send(
         HttpMethod method,
         string? fileName,

@@ -33,7 +33,6 @@ public sealed class S3Upload(S3Client client, string fileName, string? uploadId,
     /// <summary>
     /// Бросает <see cref="HttpRequestException"/>, если старт загрузки не удался.
     /// </summary>
-    /// <returns>Эта же загрузка.</returns>
     public S3Upload EnsureSuccess() =>
         IsStarted
             ? this
@@ -43,9 +42,6 @@ public sealed class S3Upload(S3Client client, string fileName, string? uploadId,
     /// <summary>
     /// Записывает поток частями по 5 МиБ.
     /// </summary>
-    /// <param name="data">Поток содержимого.</param>
-    /// <param name="ct">Токен отмены операции.</param>
-    /// <returns><see langword="true" />, если хранилище приняло все части.</returns>
     public async Task<bool> AddParts(Stream data, CancellationToken ct)
     {
         var buffer = new byte[PartSize];
@@ -64,8 +60,6 @@ public sealed class S3Upload(S3Client client, string fileName, string? uploadId,
     /// <summary>
     /// Завершает загрузку, собирая объект из записанных частей.
     /// </summary>
-    /// <param name="ct">Токен отмены операции.</param>
-    /// <returns><see langword="true" />, если хранилище собрало объект.</returns>
     public async Task<bool> Complete(CancellationToken ct)
     {
         // A complete with no parts is refused, so an empty object is stored as one empty part.
