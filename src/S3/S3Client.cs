@@ -87,7 +87,17 @@ public sealed class S3Client(S3Settings settings, HttpClient httpClient) : IDisp
     {
         var response = await Send(HttpMethod.Get, fileName, "", null, null, null, ct,
             HttpCompletionOption.ResponseHeadersRead);
-        response.EnsureSuccessStatusCode();
+        try
+        {
+            response.EnsureSuccessStatusCode();
+        }
+        catch
+        {
+            // Only headers were read, so a failed response would hold its connection until collected.
+            response.Dispose();
+            throw;
+        }
+
         return await response.Content.ReadAsStreamAsync(ct);
     }
 
