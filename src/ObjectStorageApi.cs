@@ -58,7 +58,7 @@ internal sealed partial class ObjectStorageApi(HttpClient httpClient, ObjectStor
         (await _s3Client.UploadFile(fileName, contentType, ct)).EnsureSuccess();
 
     /// <inheritdoc />
-    public async Task<Elladex.S3.S3Upload> UploadFile(
+    public async Task<S3Upload> UploadFile(
         string fileName,
         string contentType,
         ObjectUploadOptions? options,

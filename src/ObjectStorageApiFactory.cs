@@ -1,6 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Http;
-
 namespace Elladex.ObjectStorage;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Elladex.S3;
-
 namespace Elladex.ObjectStorage;
 
 /// <summary>
